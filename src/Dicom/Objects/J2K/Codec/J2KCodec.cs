@@ -9,7 +9,7 @@ using DicomObjects;
 using DicomObjects.Enums;
 using DicomObjects.EventArguments;
 using DicomObjects.DicomCodecs;
-using ValdaRix.Common.Logger;
+using ValdaRix.Utilities;
 using ValdaRix.Dicom.Objects.J2K.Codec.util;
 
 namespace ValdaRix.Dicom.Objects.J2K.Codec
@@ -217,10 +217,10 @@ namespace ValdaRix.Dicom.Objects.J2K.Codec
             {
                 // Logs the last Win32 error before and after the log call, so a stale error code
                 // can be told apart from one raised by the loads below.
-                DCSLog.LogMessage(DCSLog.LogMessageType.DEBUG, _className, "  CURRENT SYS MSG (before): " + new Win32Exception(Marshal.GetLastWin32Error()).Message);
+                LogWriter.LogMessage(LogEntry.LogMessageType.Verbose, _className, "  CURRENT SYS MSG (before): " + new Win32Exception(Marshal.GetLastWin32Error()).Message);
                 string usemsg = "Attempt loading MSVC libraries from system location " + (string.IsNullOrEmpty(loadpath) ? "(Windows PATH)" : loadpath);
-                DCSLog.LogMessage(DCSLog.LogMessageType.DEBUG, _className, usemsg);
-                DCSLog.LogMessage(DCSLog.LogMessageType.DEBUG, _className, "    CURRENT SYS MSG (after): " + new Win32Exception(Marshal.GetLastWin32Error()).Message);
+                LogWriter.LogMessage(LogEntry.LogMessageType.Verbose, _className, usemsg);
+                LogWriter.LogMessage(LogEntry.LogMessageType.Verbose, _className, "    CURRENT SYS MSG (after): " + new Win32Exception(Marshal.GetLastWin32Error()).Message);
 
                 // With an empty loadpath, Path.Combine returns the bare file name. File.Exists
                 // then tests it against the current directory.
@@ -233,7 +233,7 @@ namespace ValdaRix.Dicom.Objects.J2K.Codec
                     {
                         exception100mesg = new Win32Exception(Marshal.GetLastWin32Error()).Message;
                         usemsg = "MSVC error loading " + msvcr100Filepath + ". " + exception100mesg;
-                        DCSLog.LogMessage(DCSLog.LogMessageType.DEBUG, _className, usemsg);
+                        LogWriter.LogMessage(LogEntry.LogMessageType.Verbose, _className, usemsg);
                     }
                 }
 
@@ -246,15 +246,15 @@ namespace ValdaRix.Dicom.Objects.J2K.Codec
                     {
                         exception110mesg = new Win32Exception(Marshal.GetLastWin32Error()).Message;
                         usemsg = "MSVC error loading " + msvcp100Filepath + ". " + exception110mesg;
-                        DCSLog.LogMessage(DCSLog.LogMessageType.DEBUG, _className, usemsg);
+                        LogWriter.LogMessage(LogEntry.LogMessageType.Verbose, _className, usemsg);
                     }
                 }
                 usemsg = string.Format("MSVC LoadLibrary() result: {0} {1} | {2} {3}", _msvcr100_filename, (msvcr100Ptr != System.IntPtr.Zero).ToString(), _msvcp100_filename, (msvcp100Ptr != System.IntPtr.Zero).ToString());
-                DCSLog.LogMessage(DCSLog.LogMessageType.DEBUG, _className, usemsg);
+                LogWriter.LogMessage(LogEntry.LogMessageType.Verbose, _className, usemsg);
             }
             catch (Exception ex)
             {
-                DCSLog.LogMessage(DCSLog.LogMessageType.DEBUG, _className, "ERROR: Exception loading MSVC DLLs: " + ex.Message);
+                LogWriter.LogMessage(LogEntry.LogMessageType.Verbose, _className, "ERROR: Exception loading MSVC DLLs: " + ex.Message);
             }
             // Both handles must be non-zero. If only one DLL loaded, the caller retries at the
             // next location it searches.
@@ -359,7 +359,7 @@ namespace ValdaRix.Dicom.Objects.J2K.Codec
 
                     searchPath = Path.Combine(basePath, searchLibName);
                     fullSearchPath = Path.Combine(searchPath, libName);
-                    DCSLog.LogMessage(DCSLog.LogMessageType.DEBUG, _className, "SEARCH: " + searchPath);
+                    LogWriter.LogMessage(LogEntry.LogMessageType.Verbose, _className, "SEARCH: " + searchPath);
                     if (File.Exists(fullSearchPath))
                     {
                         // The runtimes are tried from the library's own folder only when the
@@ -369,11 +369,11 @@ namespace ValdaRix.Dicom.Objects.J2K.Codec
                         {
                             msvcReturnStatus = LoadMSVCLibraries(searchPath);
                         }
-                        DCSLog.LogMessage(DCSLog.LogMessageType.DEBUG, _className, "LOADING: " + fullSearchPath);
-                        DCSLog.LogMessage(DCSLog.LogMessageType.DEBUG, _className, "    CURRENT SYS MSG: " + new Win32Exception(Marshal.GetLastWin32Error()).Message);
+                        LogWriter.LogMessage(LogEntry.LogMessageType.Verbose, _className, "LOADING: " + fullSearchPath);
+                        LogWriter.LogMessage(LogEntry.LogMessageType.Verbose, _className, "    CURRENT SYS MSG: " + new Win32Exception(Marshal.GetLastWin32Error()).Message);
                         returnPtr = LoadLibrary(fullSearchPath);
                         errmsg = (returnPtr == System.IntPtr.Zero ? new Win32Exception(Marshal.GetLastWin32Error()).Message : string.Empty);
-                        DCSLog.LogMessage(DCSLog.LogMessageType.DEBUG, _className, "RESULT: " + (returnPtr == IntPtr.Zero ? "false. " + errmsg : "true. ") + errmsg);
+                        LogWriter.LogMessage(LogEntry.LogMessageType.Verbose, _className, "RESULT: " + (returnPtr == IntPtr.Zero ? "false. " + errmsg : "true. ") + errmsg);
                         if (returnPtr != System.IntPtr.Zero)
                         {
                             returnStatus = true;
@@ -386,7 +386,7 @@ namespace ValdaRix.Dicom.Objects.J2K.Codec
             }
             catch (Exception ex)
             {
-                DCSLog.LogMessage(DCSLog.LogMessageType.DEBUG, _className, "Exception loading DLL: " + ex.Message + "| " + libName);
+                LogWriter.LogMessage(LogEntry.LogMessageType.Verbose, _className, "Exception loading DLL: " + ex.Message + "| " + libName);
             }
 
             // returnStatus is set but never read. Callers test the returned handle against
@@ -533,10 +533,10 @@ namespace ValdaRix.Dicom.Objects.J2K.Codec
 			}
             catch (Exception exc)
             {
-                DCSLog.LogMessage(DCSLog.LogMessageType.DEBUG, _className, "Exception loading DLL: " + useKDUlibName + ". " + exc.Message);
+                LogWriter.LogMessage(LogEntry.LogMessageType.Verbose, _className, "Exception loading DLL: " + useKDUlibName + ". " + exc.Message);
             }
 
-            DCSLog.LogMessage(DCSLog.LogMessageType.DEBUG, _className, "FINAL CODEC LOAD RESULT: " + _isLoaded.ToString());
+            LogWriter.LogMessage(LogEntry.LogMessageType.Verbose, _className, "FINAL CODEC LOAD RESULT: " + _isLoaded.ToString());
 
 			// SET CODEC DATA VALUES TO USE DICOM .NET OBJECTS
 			DicomGlobal.CloseFilesAfterReading = true;
@@ -937,7 +937,7 @@ namespace ValdaRix.Dicom.Objects.J2K.Codec
             catch (Exception ex)
             {
                 Console.WriteLine("J2k.Codec <<< Exception caught during Compress!\n{0}", ex.ToString());
-                DCSLog.LogMessage(DCSLog.LogMessageType.ERROR, _className, string.Format("J2k.Codec <<< Exception caught during Compress!\n{0}", ex.ToString()));
+                LogWriter.LogMessage(LogEntry.LogMessageType.Error, _className, string.Format("J2k.Codec <<< Exception caught during Compress!\n{0}", ex.ToString()));
                 throw new DicomException(999, ex.ToString());
             }
             finally
@@ -1190,7 +1190,7 @@ namespace ValdaRix.Dicom.Objects.J2K.Codec
             catch (Exception ex)
             {
                 System.Console.WriteLine("J2k.Codec <<< Exception caught during Decompress!\n{0}", ex.ToString());
-                DCSLog.LogMessage(DCSLog.LogMessageType.ERROR, _className, string.Format("J2k.Codec <<< Exception caught during Decompress!\n{0}", ex.ToString()));
+                LogWriter.LogMessage(LogEntry.LogMessageType.Error, _className, string.Format("J2k.Codec <<< Exception caught during Decompress!\n{0}", ex.ToString()));
                 throw new DicomException(999, ex.ToString());
             }
             finally

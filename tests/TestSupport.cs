@@ -1,0 +1,94 @@
+using System;
+using System.Drawing;
+using System.IO;
+using DicomObjects;
+using DicomObjects.DicomCodecs;
+using ValdaRix.Dicom.Objects.J2K.Codec;
+using ValdaRix.Utilities;
+using Xunit;
+
+// LogWriter and J2KCodec keep static state, so the tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace ValdaRix.Tests
+{
+    /// <summary>
+    /// Shared setup: the log folder and the host's side of codec calls.
+    /// </summary>
+    internal static class TestSupport
+    {
+        /// <summary>
+        /// A fresh log folder holding one older file; set as LogWriter.LogFileLocation on first use.
+        /// </summary>
+        internal static readonly string LogFolder = CreateLogFolder();
+
+        /// <summary>
+        /// The name of the older file put in the log folder before the first write.
+        /// </summary>
+        internal const string OlderLogFileName = "L20000101_01.txt";
+
+        private static string CreateLogFolder()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "valdarix-tests-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, OlderLogFileName), "older");
+            LogWriter.LogFileLocation = folder;
+            return folder;
+        }
+
+        /// <summary>
+        /// Calls PrepareFunction then Compress on one arguments object, as the host does.
+        /// </summary>
+        internal static byte[] Compress(Array pixels, int rows, int columns, int planes, int bits, bool signed, string transferSyntax, int? quality = null)
+        {
+            CompressionArguments args = new CompressionArguments
+            {
+                DataSet = new DicomDataSet(),
+                Size = new Size(columns, rows),
+                Planes = planes,
+                BitsStored = bits,
+                isSigned = signed,
+                PhotometricInterpretation = planes == 3 ? "RGB" : "MONOCHROME2",
+                OutputTransferSyntax = transferSyntax,
+                SourceArray = pixels,
+                DestinationStream = new MemoryStream(),
+                Quality = quality,
+            };
+            J2KCodec codec = new J2KCodec();
+            codec.PrepareFunction(args);
+            codec.Compress(args);
+            return ((MemoryStream)args.DestinationStream).ToArray();
+        }
+
+        /// <summary>
+        /// Calls Decompress into the given array, as the host does.
+        /// </summary>
+        internal static void Decompress(byte[] codestream, Array destination, int rows, int columns, int planes, int bits, bool signed)
+        {
+            new J2KCodec().Decompress(new DecompressionArguments
+            {
+                DataSet = new DicomDataSet(),
+                Size = new Size(columns, rows),
+                Planes = planes,
+                BitsStored = bits,
+                isSigned = signed,
+                SourceStream = new MemoryStream(codestream),
+                DestinationArray = destination,
+            });
+        }
+
+        /// <summary>
+        /// An 8-bit gradient of rows x columns x planes samples.
+        /// </summary>
+        internal static byte[] Gradient(int rows, int columns, int planes)
+        {
+            byte[] pixels = new byte[rows * columns * planes];
+            for (int i = 0; i < pixels.Length; i++)
+            {
+                int pixel = i / planes;
+                pixels[i] = (byte)((pixel % columns) * 3 + (pixel / columns) * 5 + (i % planes) * 60);
+            }
+            return pixels;
+        }
+    }
+}
