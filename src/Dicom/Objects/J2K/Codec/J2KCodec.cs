@@ -633,9 +633,9 @@ namespace ValdaRix.Dicom.Objects.J2K.Codec
 					// Pos is assumed to be just past the box header, so the recorded position is
 					// where the codestream bytes begin.
 					codestreamPosition = (UInt32)j2kReader.Pos;
-					// The length stored here still includes the box header. The caller limits it
-					// to the bytes left in the fragment.
-					codestreamLength = boxLength == 1 ? boxExtendedLength : boxLength;
+					// The length stored here leaves out the box header; 0 (box runs to the end) is
+					// kept, and the caller limits it to the bytes left in the fragment.
+					codestreamLength = boxLength == 1 ? boxExtendedLength - 16 : (boxLength == 0 ? 0 : boxLength - 8UL);
 				}
 				// super box, search further
 				else if (Enumerable.Contains(superboxes, boxType))

@@ -104,8 +104,8 @@ namespace ValdaRix.Dicom.Objects.J2K.Codec.util
                 // Reset here so a caller's value from an earlier box never survives into this one.
                 boxExtendedLength = 0;
             }
-            //If the box is over the Stream end
-            if (boxLength > BaseStream.Length - BaseStream.Position)
+            //If the box is over the Stream end (boxLength counts the eight header bytes already read)
+            if (boxLength > BaseStream.Length - BaseStream.Position + 8)
             {
                 // The eight header bytes are already consumed here, so the stream is not rewound
                 // on failure.
