@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using ValdaRix.Utilities;
@@ -20,6 +21,26 @@ namespace ValdaRix.Tests
             string[] fields = line.Split('\t');
             Assert.Equal(new[] { "Warning", "Title", "written to file" }, fields.Skip(1));
             Assert.True(DateTime.TryParse(fields[0], out _));
+        }
+
+        [Fact]
+        public void QueueKeepsTheNewestFiftyEntries()
+        {
+            LogWriter.Current.LogEntries = new Queue<LogEntry>();
+            LogWriter.UseLogQueue = true;
+            try
+            {
+                for (int i = 1; i <= 60; i++)
+                {
+                    LogWriter.LogMessage(LogEntry.LogMessageType.Information, "Queue", "message " + i);
+                }
+                Assert.Equal(50, LogWriter.Current.LogEntries.Count);
+                Assert.Equal("message 11", LogWriter.Current.LogEntries.Peek().Message);
+            }
+            finally
+            {
+                LogWriter.UseLogQueue = false;
+            }
         }
 
         [Fact]

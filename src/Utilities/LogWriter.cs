@@ -161,10 +161,10 @@ namespace ValdaRix.Utilities
                 lock (_logLockObject)
                 {                    
                     // If buffer has reached applied limitation
-                    if (_logEntries.Count > _maxLogEntries)
+                    if (_logEntries.Count >= _maxLogEntries)
                     {
                         // A single entry is dropped before each add, so the queue settles at
-                        // _maxLogEntries + 1, e.g. 51 entries with the default of 50.
+                        // _maxLogEntries, e.g. 50 entries with the default of 50.
                         _logEntries.Dequeue();
                     }
             
