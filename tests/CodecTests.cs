@@ -34,6 +34,16 @@ namespace ValdaRix.Tests
             TestSupport.Decompress(TestSupport.Compress(signed, 64, 64, 1, 16, true, Lossless), signedOut, 64, 64, 1, 16, true);
             Assert.Equal(signed, signedOut);
 
+            ushort[] unsigned12 = signed.Select(v => (ushort)((v + 32768) >> 4)).ToArray();
+            ushort[] unsigned12Out = new ushort[unsigned12.Length];
+            TestSupport.Decompress(TestSupport.Compress(unsigned12, 64, 64, 1, 12, false, Lossless), unsigned12Out, 64, 64, 1, 12, false);
+            Assert.Equal(unsigned12, unsigned12Out);
+
+            int[] wide = signed.Select(v => (v + 32768) * 8).ToArray();
+            int[] wideOut = new int[wide.Length];
+            TestSupport.Decompress(TestSupport.Compress(wide, 64, 64, 1, 20, false, Lossless), wideOut, 64, 64, 1, 20, false);
+            Assert.Equal(wide, wideOut);
+
             byte[] rgb = TestSupport.Gradient(32, 32, 3);
             byte[] rgbOut = new byte[rgb.Length];
             TestSupport.Decompress(TestSupport.Compress(rgb, 32, 32, 3, 8, false, Lossless), rgbOut, 32, 32, 3, 8, false);
