@@ -175,10 +175,13 @@ int j2k_decompress_frame(unsigned char *data, long long dataLength, unsigned cha
     pixels = (size_t)image->comps[0].w * image->comps[0].h;
     for (c = 0; c < n; c++)
         if ((size_t)image->comps[c].w * image->comps[c].h != pixels)
+        {
             status = 2;
-    if (status != 0 || pixels * n * width > (size_t)*returnDataLength)
+            goto done;
+        }
+    if (pixels * n * width > (size_t)*returnDataLength)
     {
-        status = status != 0 ? status : 3;
+        status = 3;
         goto done;
     }
     for (c = 0; c < n; c++)
