@@ -20,34 +20,16 @@ namespace ValdaRix.Tests
         {
             Assert.True(J2KCodec.IsLoaded);
 
-            byte[] mono = TestSupport.Gradient(32, 32, 1);
-            byte[] monoOut = new byte[mono.Length];
-            TestSupport.Decompress(TestSupport.Compress(mono, 32, 32, 1, 8, false, Lossless), monoOut, 32, 32, 1, 8, false);
-            Assert.Equal(mono, monoOut);
-
+            TestSupport.AssertLosslessRoundTrip(TestSupport.Gradient(32, 32, 1), 32, 32, 1, 8, false);
             short[] signed = new short[64 * 64];
             for (int i = 0; i < signed.Length; i++)
             {
                 signed[i] = (short)(-32768 + (i % 64) * 1000 + (i / 64) * 17);
             }
-            short[] signedOut = new short[signed.Length];
-            TestSupport.Decompress(TestSupport.Compress(signed, 64, 64, 1, 16, true, Lossless), signedOut, 64, 64, 1, 16, true);
-            Assert.Equal(signed, signedOut);
-
-            ushort[] unsigned12 = signed.Select(v => (ushort)((v + 32768) >> 4)).ToArray();
-            ushort[] unsigned12Out = new ushort[unsigned12.Length];
-            TestSupport.Decompress(TestSupport.Compress(unsigned12, 64, 64, 1, 12, false, Lossless), unsigned12Out, 64, 64, 1, 12, false);
-            Assert.Equal(unsigned12, unsigned12Out);
-
-            int[] wide = signed.Select(v => (v + 32768) * 8).ToArray();
-            int[] wideOut = new int[wide.Length];
-            TestSupport.Decompress(TestSupport.Compress(wide, 64, 64, 1, 20, false, Lossless), wideOut, 64, 64, 1, 20, false);
-            Assert.Equal(wide, wideOut);
-
-            byte[] rgb = TestSupport.Gradient(32, 32, 3);
-            byte[] rgbOut = new byte[rgb.Length];
-            TestSupport.Decompress(TestSupport.Compress(rgb, 32, 32, 3, 8, false, Lossless), rgbOut, 32, 32, 3, 8, false);
-            Assert.Equal(rgb, rgbOut);
+            TestSupport.AssertLosslessRoundTrip(signed, 64, 64, 1, 16, true);
+            TestSupport.AssertLosslessRoundTrip(signed.Select(v => (ushort)((v + 32768) >> 4)).ToArray(), 64, 64, 1, 12, false);
+            TestSupport.AssertLosslessRoundTrip(signed.Select(v => (v + 32768) * 8).ToArray(), 64, 64, 1, 20, false);
+            TestSupport.AssertLosslessRoundTrip(TestSupport.Gradient(32, 32, 3), 32, 32, 3, 8, false);
         }
 
         [Fact]
@@ -74,10 +56,7 @@ namespace ValdaRix.Tests
             J2KCodec.SetRetainedMemoryMode(true);
             try
             {
-                byte[] pixels = TestSupport.Gradient(32, 32, 1);
-                byte[] decoded = new byte[pixels.Length];
-                TestSupport.Decompress(TestSupport.Compress(pixels, 32, 32, 1, 8, false, Lossless), decoded, 32, 32, 1, 8, false);
-                Assert.Equal(pixels, decoded);
+                TestSupport.AssertLosslessRoundTrip(TestSupport.Gradient(32, 32, 1), 32, 32, 1, 8, false);
             }
             finally
             {

@@ -78,6 +78,16 @@ namespace ValdaRix.Tests
         }
 
         /// <summary>
+        /// Compresses losslessly, decompresses into a new array and asserts the pixels come back.
+        /// </summary>
+        internal static void AssertLosslessRoundTrip<T>(T[] pixels, int rows, int columns, int planes, int bits, bool signed)
+        {
+            T[] decoded = new T[pixels.Length];
+            Decompress(Compress(pixels, rows, columns, planes, bits, signed, DicomUIDs.TransferSyntaxes.JPEG2000Lossless.Value), decoded, rows, columns, planes, bits, signed);
+            Assert.Equal(pixels, decoded);
+        }
+
+        /// <summary>
         /// An 8-bit gradient of rows x columns x planes samples.
         /// </summary>
         internal static byte[] Gradient(int rows, int columns, int planes)
