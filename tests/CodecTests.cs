@@ -30,6 +30,7 @@ namespace ValdaRix.Tests
             TestSupport.AssertLosslessRoundTrip(signed.Select(v => (ushort)((v + 32768) >> 4)).ToArray(), 64, 64, 1, 12, false);
             TestSupport.AssertLosslessRoundTrip(signed.Select(v => (v + 32768) * 8).ToArray(), 64, 64, 1, 20, false);
             TestSupport.AssertLosslessRoundTrip(TestSupport.Gradient(32, 32, 3), 32, 32, 3, 8, false);
+            TestSupport.AssertLosslessRoundTrip(TestSupport.Gradient(20, 200, 1), 20, 200, 1, 8, false);
         }
 
         [Fact]

@@ -128,6 +128,9 @@ int j2k_compress_frame(unsigned char *data, int rows, int columns, int samplesPe
     params.irreversible = quality < 100;
     params.tcp_rates[0] = quality < 100 ? 100.0f / quality : 0;
     params.tcp_mct = samplesPerPixel == 3;
+    /* Fewer resolution levels for small frames: each wavelet decomposition halves the sides. */
+    while (params.numresolution > 1 && (1 << (params.numresolution - 1)) > (rows < columns ? rows : columns))
+        params.numresolution--;
 
     codec = opj_create_compress(OPJ_CODEC_J2K);
     stream = buffer_stream(&out, OPJ_FALSE);
