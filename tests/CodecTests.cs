@@ -31,6 +31,7 @@ namespace ValdaRix.Tests
             TestSupport.AssertLosslessRoundTrip(signed.Select(v => (v + 32768) * 8).ToArray(), 64, 64, 1, 20, false);
             TestSupport.AssertLosslessRoundTrip(TestSupport.Gradient(32, 32, 3), 32, 32, 3, 8, false);
             TestSupport.AssertLosslessRoundTrip(TestSupport.Gradient(20, 200, 1), 20, 200, 1, 8, false);
+            TestSupport.AssertLosslessRoundTrip(TestSupport.Gradient(32, 32, 1), 32, 32, 1, 8, false, true);
         }
 
         [Fact]
@@ -57,7 +58,7 @@ namespace ValdaRix.Tests
             J2KCodec.SetRetainedMemoryMode(true);
             try
             {
-                TestSupport.AssertLosslessRoundTrip(TestSupport.Gradient(32, 32, 1), 32, 32, 1, 8, false);
+                TestSupport.AssertLosslessRoundTrip(TestSupport.Gradient(32, 32, 1), 32, 32, 1, 8, false, true);
             }
             finally
             {

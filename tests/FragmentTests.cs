@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 using DicomObjects;
 using DicomObjects.EventArguments;
 using ValdaRix.Dicom.Objects.J2K.Codec;
@@ -70,13 +71,17 @@ namespace ValdaRix.Tests
         }
 
         [Fact]
-        public void OtherSyntaxesAndShortFragmentsAreLeft()
+        public void OtherSyntaxesShortAndDamagedFragmentsAreLeft()
         {
             byte[] jp2 = Jp2Header().Concat(Box("jp2c", TestSupport.Gradient(8, 8, 1))).ToArray();
             byte[] shortFragment = Box("jP  ", new byte[] { 0x0D, 0x0A, 0x87, 0x0A }).Concat(Box("jp2c", new byte[8])).ToArray();
-            foreach ((string transferSyntax, byte[] fragment) in new[] { ("1.2.840.10008.1.2.4.50", jp2), (Lossless, shortFragment) })
+            // A box whose extended length (0) is shorter than its own 16-byte header.
+            byte[] damaged = Jp2Header().Concat(Box("free", new byte[8], 1)).Concat(Box("jp2c", TestSupport.Gradient(8, 8, 1))).ToArray();
+            foreach ((string transferSyntax, byte[] fragment) in new[] { ("1.2.840.10008.1.2.4.50", jp2), (Lossless, shortFragment), (Lossless, damaged) })
             {
-                ValidateFragmentsArgs args = Raise(transferSyntax, fragment);
+                Task<ValidateFragmentsArgs> raise = Task.Run(() => Raise(transferSyntax, fragment));
+                Assert.True(raise.Wait(TimeSpan.FromSeconds(10)), "the fragment scan did not end");
+                ValidateFragmentsArgs args = raise.Result;
                 Assert.False(args.Modified);
                 Assert.NotNull(args.BasicOffsetTable);
                 Assert.Same(fragment, args.Fragments[0]);

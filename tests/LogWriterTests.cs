@@ -10,13 +10,14 @@ namespace ValdaRix.Tests
     public class LogWriterTests
     {
         [Fact]
-        public void WritesTabSeparatedLineToDayNamedFileAndClearsFolder()
+        public void WritesTabSeparatedLineToDayNamedFileAndClearsOlderLogs()
         {
             string expected = Path.Combine(TestSupport.LogFolder, "L" + DateTime.Now.ToString("yyyyMMdd") + "_01.txt");
             LogWriter.LogMessage(LogEntry.LogMessageType.Warning, "Title", "written to file");
 
             Assert.Equal(expected, LogWriter.CurrentLogFilePathAndName);
             Assert.False(File.Exists(Path.Combine(TestSupport.LogFolder, TestSupport.OlderLogFileName)));
+            Assert.True(File.Exists(Path.Combine(TestSupport.LogFolder, TestSupport.OtherFileName)));
             string line = File.ReadAllLines(expected).Last();
             string[] fields = line.Split('\t');
             Assert.Equal(new[] { "Warning", "Title", "written to file" }, fields.Skip(1));

@@ -18,7 +18,7 @@ namespace ValdaRix.Tests
     internal static class TestSupport
     {
         /// <summary>
-        /// A fresh log folder holding one older file; set as LogWriter.LogFileLocation on first use.
+        /// A fresh log folder holding an older log and another file; set as LogWriter.LogFileLocation on first use.
         /// </summary>
         internal static readonly string LogFolder = CreateLogFolder();
 
@@ -27,11 +27,17 @@ namespace ValdaRix.Tests
         /// </summary>
         internal const string OlderLogFileName = "L20000101_01.txt";
 
+        /// <summary>
+        /// The name of a file in the log folder that is not a log.
+        /// </summary>
+        internal const string OtherFileName = "notes.txt";
+
         private static string CreateLogFolder()
         {
             string folder = Path.Combine(Path.GetTempPath(), "valdarix-tests-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
             File.WriteAllText(Path.Combine(folder, OlderLogFileName), "older");
+            File.WriteAllText(Path.Combine(folder, OtherFileName), "not a log");
             LogWriter.LogFileLocation = folder;
             return folder;
         }
@@ -61,9 +67,10 @@ namespace ValdaRix.Tests
         }
 
         /// <summary>
-        /// Calls Decompress into the given array, as the host does.
+        /// Calls Decompress into the given array, as the host does; chunked reads the codestream
+        /// from a stream that is not a MemoryStream.
         /// </summary>
-        internal static void Decompress(byte[] codestream, Array destination, int rows, int columns, int planes, int bits, bool signed)
+        internal static void Decompress(byte[] codestream, Array destination, int rows, int columns, int planes, int bits, bool signed, bool chunked = false)
         {
             new J2KCodec().Decompress(new DecompressionArguments
             {
@@ -72,7 +79,7 @@ namespace ValdaRix.Tests
                 Planes = planes,
                 BitsStored = bits,
                 isSigned = signed,
-                SourceStream = new MemoryStream(codestream),
+                SourceStream = chunked ? new ChunkedStream(codestream) : new MemoryStream(codestream),
                 DestinationArray = destination,
             });
         }
@@ -80,10 +87,10 @@ namespace ValdaRix.Tests
         /// <summary>
         /// Compresses losslessly, decompresses into a new array and asserts the pixels come back.
         /// </summary>
-        internal static void AssertLosslessRoundTrip<T>(T[] pixels, int rows, int columns, int planes, int bits, bool signed)
+        internal static void AssertLosslessRoundTrip<T>(T[] pixels, int rows, int columns, int planes, int bits, bool signed, bool chunked = false)
         {
             T[] decoded = new T[pixels.Length];
-            Decompress(Compress(pixels, rows, columns, planes, bits, signed, DicomUIDs.TransferSyntaxes.JPEG2000Lossless.Value), decoded, rows, columns, planes, bits, signed);
+            Decompress(Compress(pixels, rows, columns, planes, bits, signed, DicomUIDs.TransferSyntaxes.JPEG2000Lossless.Value), decoded, rows, columns, planes, bits, signed, chunked);
             Assert.Equal(pixels, decoded);
         }
 
@@ -99,6 +106,30 @@ namespace ValdaRix.Tests
                 pixels[i] = (byte)((pixel % columns) * 3 + (pixel / columns) * 5 + (i % planes) * 60);
             }
             return pixels;
+        }
+
+        /// <summary>
+        /// A seekable stream that hands out at most 100 bytes a Read, as a file or network stream may.
+        /// </summary>
+        private sealed class ChunkedStream : Stream
+        {
+            private readonly MemoryStream _inner;
+
+            public ChunkedStream(byte[] data)
+            {
+                _inner = new MemoryStream(data);
+            }
+
+            public override bool CanRead => true;
+            public override bool CanSeek => true;
+            public override bool CanWrite => false;
+            public override long Length => _inner.Length;
+            public override long Position { get => _inner.Position; set => _inner.Position = value; }
+            public override void Flush() { }
+            public override int Read(byte[] buffer, int offset, int count) => _inner.Read(buffer, offset, Math.Min(count, 100));
+            public override long Seek(long offset, SeekOrigin origin) => _inner.Seek(offset, origin);
+            public override void SetLength(long value) => throw new NotSupportedException();
+            public override void Write(byte[] buffer, int offset, int count) => throw new NotSupportedException();
         }
     }
 }

@@ -52,9 +52,9 @@ namespace ValdaRix.Utilities
         private static int _maxLogEntries = 50;
 
         /// <summary>
-        /// Static Randomize-variable, used for AccessDeniedRetryPattern
+        /// Static Randomize-variable, used for AccessDeniedRetryPattern (thread-safe, shared by every writer)
         /// </summary>
-        private static Random _rand = new Random();
+        private static Random _rand = Random.Shared;
        
         /// <summary>
         /// Singleton-based Current instance of LogWriter
@@ -176,42 +176,45 @@ namespace ValdaRix.Utilities
             // Check if path location has been stated before logging with very first logItem            
             if (_logFileLocation != string.Empty)
             {
-                // If log-filePathAndName has not been set previously -- create unique value until AppDomain lives
-                if (_currentLogFilePathAndName == String.Empty)
+                // Setup is locked so that two first calls at once run it only once
+                lock (_logLockObject)
                 {
-                    // This block runs only once per AppDomain, until the file path is set.
-                    try
+                    // If log-filePathAndName has not been set previously -- create unique value until AppDomain lives
+                    if (_currentLogFilePathAndName == String.Empty)
                     {
-                        // Maybe already created in a previous run, hence create and also delete older logfiles
-                        Directory.CreateDirectory(_logFileLocation);
-                    }
-                    finally
-                    {
-                        // Delete all log-files found in directory
-                        foreach (string file in Directory.GetFiles(_logFileLocation))
+                        // This block runs only once per AppDomain, until the file path is set.
+                        try
                         {
-                            // Every file in the folder is deleted, not only log files, and this
-                            // also runs after a failed CreateDirectory.
-                            File.Delete(file);
+                            // Maybe already created in a previous run, hence create and also delete older logfiles
+                            Directory.CreateDirectory(_logFileLocation);
                         }
-                    }
+                        finally
+                        {
+                            // Delete all log-files found in directory (L<date>_<number>.txt) and no other file;
+                            // a folder that could not be made is skipped, and its error goes on to the caller
+                            foreach (string file in Directory.Exists(_logFileLocation) ? Directory.GetFiles(_logFileLocation, "L????????_*.txt") : new string[0])
+                            {
+                                File.Delete(file);
+                            }
+                        }
 
-                    // Add DateTime-string to logfile-name as file-name, hence unique across time domain
-                    _currentLogFileName = DateTime.Now.ToString("yyyyMMdd");                    
+                        // Add DateTime-string to logfile-name as file-name, hence unique across time domain
+                        _currentLogFileName = DateTime.Now.ToString("yyyyMMdd");                    
                     
-                    // Spoofing the do-while-Assertion from Port for safe indexing
-                    bool needNewLogFile = true;
-                    // The loop body always runs exactly once, so the file number is always 1 in
-                    // practice, e.g. L20091027_01.txt.
-                    while (needNewLogFile)
-                    {
-                        // Add number-char-sequentially number to handle multiple logcreation during runtime 
-                        // of result ...\LogBasePath\L(Date)_(SequenceNo).txt --> L20091027_01.txt
-                        _currentLogFilePathAndName = Path.Combine(_logFileLocation, string.Format("L{0}_{1:00}.txt", _currentLogFileName, ++_currentLogFileNumber));
-                        // Any later write in the AppDomain goes to this file, even after midnight.
-                        needNewLogFile = false;
-                    }
+                        // Spoofing the do-while-Assertion from Port for safe indexing
+                        bool needNewLogFile = true;
+                        // The loop body always runs exactly once, so the file number is always 1 in
+                        // practice, e.g. L20091027_01.txt.
+                        while (needNewLogFile)
+                        {
+                            // Add number-char-sequentially number to handle multiple logcreation during runtime 
+                            // of result ...\LogBasePath\L(Date)_(SequenceNo).txt --> L20091027_01.txt
+                            _currentLogFilePathAndName = Path.Combine(_logFileLocation, string.Format("L{0}_{1:00}.txt", _currentLogFileName, ++_currentLogFileNumber));
+                            // Any later write in the AppDomain goes to this file, even after midnight.
+                            needNewLogFile = false;
+                        }
             
+                    }
                 }
 
                 // Perform writing to disk
@@ -242,6 +245,19 @@ namespace ValdaRix.Utilities
                     }
                     catch (Exception)
                     {                        
+                        // Close what a failed write left open, so the next try can open the file again
+                        try
+                        {
+                            if (fs != null)
+                            {
+                                fs.Dispose();
+                            }
+                        }
+                        catch (Exception)
+                        {
+                        }
+                        fs = null;
+                        sw = null;
                         // The delay is 0 to 99 ms; after 100 failed tries the entry is dropped
                         // without any error.
                         Thread.Sleep(_rand.Next(100));

@@ -1107,16 +1107,16 @@ namespace ValdaRix.Dicom.Objects.J2K.Codec
                         mb.bytePtr = new byte[mb.byteLength];
                     }
                     args.SourceStream.Seek(0, SeekOrigin.Begin);
-                    // A single Read call is used, which a stream may satisfy only in part. Only
-                    // the pooled array's first srcLen bytes are copied.
-                    args.SourceStream.Read(mb.bytePtr, 0, (int)srcLen);
+                    // ReadExactly reads until all srcLen bytes are in, however few a stream gives
+                    // per call. Only the pooled array's first srcLen bytes are copied.
+                    args.SourceStream.ReadExactly(mb.bytePtr, 0, (int)srcLen);
                     Marshal.Copy(mb.bytePtr, 0, srcPtr, (int)srcLen);
                 }
                 else
                 {
                     byte[] internalBuff = new byte[srcLen];
                     args.SourceStream.Seek(0, SeekOrigin.Begin);
-                    args.SourceStream.Read(internalBuff, 0, (int)srcLen);
+                    args.SourceStream.ReadExactly(internalBuff, 0, (int)srcLen);
                     Marshal.Copy(internalBuff, 0, srcPtr, (int)srcLen);
                 }
 

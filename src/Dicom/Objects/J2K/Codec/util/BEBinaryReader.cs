@@ -95,8 +95,11 @@ namespace ValdaRix.Dicom.Objects.J2K.Codec.util
             // 16 bytes.
             if (boxLength == 1)
             {
-                // The 16-byte header is never checked against the stream end, so a short stream
-                // leaves this value partly read.
+                // The rest of the 16-byte header must be in the stream as well.
+                if (BaseStream.Position + 8 > BaseStream.Length)
+                {
+                    return false;
+                }
                 boxExtendedLength = ReadUInt64();
             }
             else
@@ -104,8 +107,9 @@ namespace ValdaRix.Dicom.Objects.J2K.Codec.util
                 // Reset here so a caller's value from an earlier box never survives into this one.
                 boxExtendedLength = 0;
             }
-            //If the box is over the Stream end (boxLength counts the eight header bytes already read)
-            if (boxLength > BaseStream.Length - BaseStream.Position + 8)
+            //If the box is over the Stream end (boxLength counts the eight header bytes already read),
+            //or its extended length is shorter than its 16-byte header or past a long, either of which would seek the caller backwards
+            if (boxLength > BaseStream.Length - BaseStream.Position + 8 || (boxLength == 1 && (boxExtendedLength < 16 || boxExtendedLength > long.MaxValue)))
             {
                 // The eight header bytes are already consumed here, so the stream is not rewound
                 // on failure.
@@ -131,9 +135,11 @@ namespace ValdaRix.Dicom.Objects.J2K.Codec.util
         /// <returns>A 16-bit unsigned integer read from BE source</returns>
         public override ushort ReadUInt16()
         {
-            // The count returned by Read is ignored, so at stream end the missing bytes keep their
-            // values from the last read.
-            this.Read(readBytes, 0, 2);
+            // Fewer than two bytes left is the end of the stream, as for the base reader.
+            if (this.Read(readBytes, 0, 2) < 2)
+            {
+                throw new EndOfStreamException();
+            }
             // The first byte is the high byte, e.g. bytes 12 34 give 0x1234 = 4660.
             return (ushort)(readBytes[0] << 8 | readBytes[1]);
         }
@@ -153,9 +159,11 @@ namespace ValdaRix.Dicom.Objects.J2K.Codec.util
         /// <returns>A 32-bit unsigned integer read from BE source</returns>
         public override uint ReadUInt32()
         {
-            // A short read is not detected; the missing bytes keep whatever earlier reads left in
-            // the buffer.
-            base.Read(readBytes, 0, 4);
+            // A short read is the end of the stream, so no stale buffer bytes are returned.
+            if (base.Read(readBytes, 0, 4) < 4)
+            {
+                throw new EndOfStreamException();
+            }
             // Each byte is cast to uint before shifting, so a top byte of 0x80 or more gives no
             // sign extension.
             return (uint)readBytes[0] << 24 | (uint)readBytes[1] << 16 | (uint)readBytes[2] << 8 | readBytes[3];
@@ -178,9 +186,11 @@ namespace ValdaRix.Dicom.Objects.J2K.Codec.util
         /// <returns>A 64-bit unsigned integer read from BE source</returns>
         public override ulong ReadUInt64()
         {
-            // As with the 32-bit read, a short read is not detected and leaves stale bytes from
-            // earlier reads.
-            base.Read(readBytes, 0, 8);
+            // As with the 32-bit read, a short read is the end of the stream.
+            if (base.Read(readBytes, 0, 8) < 8)
+            {
+                throw new EndOfStreamException();
+            }
             // Every byte is widened to ulong before shifting; shifting an int by 32 or more would
             // wrap the shift count.
             return (ulong)readBytes[0] << 56 | (ulong)readBytes[1] << 48 | (ulong)readBytes[2] << 40 | (ulong)readBytes[3] << 32 | (ulong)readBytes[4] << 24 | (ulong)readBytes[5] << 16 | (ulong)readBytes[6] << 8 | readBytes[7];
