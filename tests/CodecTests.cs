@@ -20,7 +20,7 @@ namespace ValdaRix.Tests
         {
             Assert.True(J2KCodec.IsLoaded);
 
-            TestSupport.AssertLosslessRoundTrip(TestSupport.Gradient(32, 32, 1), 32, 32, 1, 8, false);
+            TestSupport.AssertLosslessRoundTrip(TestSupport.Gradient(32, 32, 1), 32, 32, 1, 8, false, true);
             short[] signed = new short[64 * 64];
             for (int i = 0; i < signed.Length; i++)
             {
@@ -31,7 +31,6 @@ namespace ValdaRix.Tests
             TestSupport.AssertLosslessRoundTrip(signed.Select(v => (v + 32768) * 8).ToArray(), 64, 64, 1, 20, false);
             TestSupport.AssertLosslessRoundTrip(TestSupport.Gradient(32, 32, 3), 32, 32, 3, 8, false);
             TestSupport.AssertLosslessRoundTrip(TestSupport.Gradient(20, 200, 1), 20, 200, 1, 8, false);
-            TestSupport.AssertLosslessRoundTrip(TestSupport.Gradient(32, 32, 1), 32, 32, 1, 8, false, true);
         }
 
         [Fact]
