@@ -674,7 +674,7 @@ namespace ValdaRix.Dicom.Objects.J2K.Codec
 		/// The arguments are handed straight to the SimpleCodec base constructor.
 		/// </summary>
 		public J2KCodec()
-            : base((int)32, false)
+            : base(32, false)
 		{
 		}
 
@@ -702,7 +702,7 @@ namespace ValdaRix.Dicom.Objects.J2K.Codec
 			//params for J2K codec Compressor
 			short quality = 100;
 			int signed = 0;
-            signed = ((DicomCodecBaseArguments)args).isSigned ? 1 : 0;
+            signed = args.isSigned ? 1 : 0;
 			
             CodecMemoryBuffer mb = null;
 
@@ -739,7 +739,7 @@ namespace ValdaRix.Dicom.Objects.J2K.Codec
                         {
                             GC.RemoveMemoryPressure(mb.sourceLength);
                             Marshal.FreeHGlobal(mb.sourcePtr);
-                            mb.sourcePtr = (IntPtr)0;
+                            mb.sourcePtr = IntPtr.Zero;
                             mb.sourceLength = (int)srcLen;
                             GC.AddMemoryPressure(mb.sourceLength);
                             mb.sourcePtr = Marshal.AllocHGlobal(mb.sourceLength);
@@ -769,7 +769,7 @@ namespace ValdaRix.Dicom.Objects.J2K.Codec
                         {
                             GC.RemoveMemoryPressure(mb.sourceLength);
                             Marshal.FreeHGlobal(mb.sourcePtr);
-                            mb.sourcePtr = (IntPtr)0;
+                            mb.sourcePtr = IntPtr.Zero;
                             mb.sourceLength = (int)srcLen;
                             GC.AddMemoryPressure(mb.sourceLength);
                             mb.sourcePtr = Marshal.AllocHGlobal(mb.sourceLength);
@@ -799,7 +799,7 @@ namespace ValdaRix.Dicom.Objects.J2K.Codec
                         {
                             GC.RemoveMemoryPressure(mb.sourceLength);
                             Marshal.FreeHGlobal(mb.sourcePtr);
-                            mb.sourcePtr = (IntPtr)0;
+                            mb.sourcePtr = IntPtr.Zero;
                             mb.sourceLength = (int)srcLen;
                             GC.AddMemoryPressure(mb.sourceLength);
                             mb.sourcePtr = Marshal.AllocHGlobal(mb.sourceLength);
@@ -827,7 +827,7 @@ namespace ValdaRix.Dicom.Objects.J2K.Codec
                         {
                             GC.RemoveMemoryPressure(mb.sourceLength);
                             Marshal.FreeHGlobal(mb.sourcePtr);
-                            mb.sourcePtr = (IntPtr)0;
+                            mb.sourcePtr = IntPtr.Zero;
                             mb.sourceLength = (int)srcLen;
                             GC.AddMemoryPressure(mb.sourceLength);
                             mb.sourcePtr = Marshal.AllocHGlobal(mb.sourceLength);
@@ -853,7 +853,7 @@ namespace ValdaRix.Dicom.Objects.J2K.Codec
                     {
                         GC.RemoveMemoryPressure(mb.destLength);
                         Marshal.FreeHGlobal(mb.destPtr);
-                        mb.destPtr = (IntPtr)0;
+                        mb.destPtr = IntPtr.Zero;
                         mb.destLength = (int)destLen;
                         GC.AddMemoryPressure(mb.destLength);
                         mb.destPtr = Marshal.AllocHGlobal(mb.destLength);
@@ -881,9 +881,9 @@ namespace ValdaRix.Dicom.Objects.J2K.Codec
                 {
                     compressstatus = _j2k_compress_frame_x86(
                     srcPtr,
-                    ((DicomCodecBaseArguments)args).Size.Height,
-					((DicomCodecBaseArguments)args).Size.Width,
-					((DicomCodecBaseArguments)args).Planes,
+                    args.Size.Height,
+					args.Size.Width,
+					args.Planes,
 					bitsStored,
 					signed,
                     quality,
@@ -895,9 +895,9 @@ namespace ValdaRix.Dicom.Objects.J2K.Codec
                 {
                     compressstatus = _j2k_compress_frame_x64(
                     srcPtr,
-                    ((DicomCodecBaseArguments)args).Size.Height,
-					((DicomCodecBaseArguments)args).Size.Width,
-					((DicomCodecBaseArguments)args).Planes,
+                    args.Size.Height,
+					args.Size.Width,
+					args.Planes,
 					bitsStored,
 					signed,
                     quality,
@@ -981,23 +981,23 @@ namespace ValdaRix.Dicom.Objects.J2K.Codec
         /// </summary>
         public override void PrepareFunction(ModificationArguments args)
         {
-            DicomDataSet ds = ((DicomCodecBaseArguments)args).DataSet;
-            if (!((DicomCodecBaseArguments)args).PhotometricInterpretation.StartsWith("MONO"))
+            DicomDataSet ds = args.DataSet;
+            if (!args.PhotometricInterpretation.StartsWith("MONO"))
             {
 				args.RequestedColourSpace = "RGB";
             }
-            if (((ModificationArguments)args).OutputTransferSyntax.Equals(DicomUIDs.TransferSyntaxes.JPEG2000Lossy.Value))
+            if (args.OutputTransferSyntax.Equals(DicomUIDs.TransferSyntaxes.JPEG2000Lossy.Value))
             {
                 args.LossyDescription = "JPEG 2000";
                 args.LossyMethod = "ISO_15444_1";
-                if (((DicomCodecBaseArguments)args).Planes == 3) // Color image data
+                if (args.Planes == 3) // Color image data
                 {
                     ds.Add(Keyword.PhotometricInterpretation, "YBR_ICT");
                 }
             }
             else
             {
-                if (((DicomCodecBaseArguments)args).Planes == 3) // Color image data
+                if (args.Planes == 3) // Color image data
                 {
                     ds.Add(Keyword.PhotometricInterpretation, "YBR_RCT");
                 }
@@ -1031,7 +1031,7 @@ namespace ValdaRix.Dicom.Objects.J2K.Codec
             long srcLen = 0;
             IntPtr srcPtr = IntPtr.Zero;
             int signed = 0;
-            signed = ((DicomCodecBaseArguments)args).isSigned ? 1 : 0;
+            signed = args.isSigned ? 1 : 0;
 
             //params for J2K codec Decompressor
             int colorModel = 0;
@@ -1066,7 +1066,7 @@ namespace ValdaRix.Dicom.Objects.J2K.Codec
                 {
                     destLen = args.DestinationArray.Length * 4;
                 }
-                bitsStored = ((DicomCodecBaseArguments)args).BitsStored;
+                bitsStored = args.BitsStored;
                 if (destLen > _memoryBufferLength)
                 {
                     _memoryBufferLength = (int)destLen;
@@ -1080,7 +1080,7 @@ namespace ValdaRix.Dicom.Objects.J2K.Codec
                     {
                         GC.RemoveMemoryPressure(mb.sourceLength);
                         Marshal.FreeHGlobal(mb.sourcePtr);
-                        mb.sourcePtr = (IntPtr)0;
+                        mb.sourcePtr = IntPtr.Zero;
                         mb.sourceLength = (int)srcLen;
                         GC.AddMemoryPressure(mb.sourceLength);
                         mb.sourcePtr = Marshal.AllocHGlobal(mb.sourceLength);
@@ -1127,7 +1127,7 @@ namespace ValdaRix.Dicom.Objects.J2K.Codec
                     {
                         GC.RemoveMemoryPressure(mb.destLength);
                         Marshal.FreeHGlobal(mb.destPtr);
-                        mb.destPtr = (IntPtr)0;
+                        mb.destPtr = IntPtr.Zero;
                         mb.destLength = (int)destLen;
                         GC.AddMemoryPressure(mb.destLength);
                         mb.destPtr = Marshal.AllocHGlobal(mb.destLength);
@@ -1148,7 +1148,7 @@ namespace ValdaRix.Dicom.Objects.J2K.Codec
 						ref destPtr, 
 						ref destLen, 
 						ref colorModel, 
-						((DicomCodecBaseArguments)args).Planes,
+						args.Planes,
 						bitsStored,
 						signed, 
 						IntPtr.Zero
@@ -1160,7 +1160,7 @@ namespace ValdaRix.Dicom.Objects.J2K.Codec
 						ref destPtr, 
 						ref destLen, 
 						ref colorModel, 
-						((DicomCodecBaseArguments)args).Planes,
+						args.Planes,
 						bitsStored,
 						signed, 
 						IntPtr.Zero

@@ -177,7 +177,7 @@ namespace ValdaRix.Dicom.Objects.J2K.Codec.util
         {
             // The swap puts the first stream byte in the high-order position, matching the
             // big-endian order.
-            return IPAddress.NetworkToHostOrder((long)base.ReadInt64());
+            return IPAddress.NetworkToHostOrder(base.ReadInt64());
         }
 
         /// <summary>
