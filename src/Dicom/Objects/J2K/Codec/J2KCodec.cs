@@ -225,27 +225,23 @@ namespace ValdaRix.Dicom.Objects.J2K.Codec
                 // With an empty loadpath, Path.Combine returns the bare file name. File.Exists
                 // then tests it against the current directory.
                 string msvcr100Filepath = System.IO.Path.Combine(string.IsNullOrEmpty(loadpath) ? string.Empty : loadpath, _msvcr100_filename);
-                string exception100mesg;
                 if (System.IO.File.Exists(msvcr100Filepath))
                 {
                     msvcr100Ptr = LoadLibrary(msvcr100Filepath);
                     if (msvcr100Ptr == System.IntPtr.Zero)
                     {
-                        exception100mesg = new Win32Exception(Marshal.GetLastWin32Error()).Message;
-                        usemsg = "MSVC error loading " + msvcr100Filepath + ". " + exception100mesg;
+                        usemsg = "MSVC error loading " + msvcr100Filepath + ". " + new Win32Exception(Marshal.GetLastWin32Error()).Message;
                         LogWriter.LogMessage(LogEntry.LogMessageType.Verbose, _className, usemsg);
                     }
                 }
 
                 string msvcp100Filepath = System.IO.Path.Combine(string.IsNullOrEmpty(loadpath) ? string.Empty : loadpath, _msvcp100_filename);
-                string exception110mesg;
                 if (System.IO.File.Exists(msvcp100Filepath))
                 {
                     msvcp100Ptr = LoadLibrary(msvcp100Filepath);
                     if (msvcp100Ptr == System.IntPtr.Zero)
                     {
-                        exception110mesg = new Win32Exception(Marshal.GetLastWin32Error()).Message;
-                        usemsg = "MSVC error loading " + msvcp100Filepath + ". " + exception110mesg;
+                        usemsg = "MSVC error loading " + msvcp100Filepath + ". " + new Win32Exception(Marshal.GetLastWin32Error()).Message;
                         LogWriter.LogMessage(LogEntry.LogMessageType.Verbose, _className, usemsg);
                     }
                 }
@@ -331,7 +327,6 @@ namespace ValdaRix.Dicom.Objects.J2K.Codec
         /// </summary>
         internal static IntPtr LoadLibraryRecursive(string libName, string rootPath, string subDir=null, int numLevels=3, bool doLoadMSVC=true)
         {
-            bool returnStatus = false;
             // If MSVC loading is not wanted, the status starts as already satisfied, so neither
             // LoadMSVCLibraries call below runs.
             bool msvcReturnStatus = !doLoadMSVC;
@@ -376,7 +371,6 @@ namespace ValdaRix.Dicom.Objects.J2K.Codec
                         LogWriter.LogMessage(LogEntry.LogMessageType.Verbose, _className, "RESULT: " + (returnPtr == IntPtr.Zero ? "false. " + errmsg : "true. ") + errmsg);
                         if (returnPtr != System.IntPtr.Zero)
                         {
-                            returnStatus = true;
                             // A file that exists but fails to load does not end the search. The
                             // loop goes on to the next parent level.
                             break;
@@ -389,8 +383,6 @@ namespace ValdaRix.Dicom.Objects.J2K.Codec
                 LogWriter.LogMessage(LogEntry.LogMessageType.Verbose, _className, "Exception loading DLL: " + ex.Message + "| " + libName);
             }
 
-            // returnStatus is set but never read. Callers test the returned handle against
-            // IntPtr.Zero.
             return returnPtr;
         } // END of LoadLibraries
 

@@ -208,8 +208,7 @@ namespace ValdaRix.Dicom.Objects.J2K.Codec.util
             // Unlike the integer methods this allocates a new array on each call, so the shared
             // buffer is not touched.
             Array.Reverse(floatAsBytes);
-            float retVal = BitConverter.ToSingle(floatAsBytes, 0);
-            return retVal;
+            return BitConverter.ToSingle(floatAsBytes, 0);
         }
 
         /// <summary>
@@ -221,8 +220,7 @@ namespace ValdaRix.Dicom.Objects.J2K.Codec.util
             // Same reversal as ReadSingle, applied to the eight bytes of a double.
             byte[] doubleAsBytes = BitConverter.GetBytes(base.ReadDouble());
             Array.Reverse(doubleAsBytes);
-            double retVal = BitConverter.ToDouble(doubleAsBytes, 0);
-            return retVal;
+            return BitConverter.ToDouble(doubleAsBytes, 0);
         }
     }
 }
