@@ -398,7 +398,7 @@ namespace ValdaRix.Dicom.Objects.J2K.Codec
 			public int sourceLength = 0;
 			public IntPtr destPtr = System.IntPtr.Zero;
 			public int destLength = 0;
-			public byte[] bytePtr = null;
+			public byte[] byteArray = null;
 			public int byteLength = 0;
 		}
 
@@ -458,7 +458,7 @@ namespace ValdaRix.Dicom.Objects.J2K.Codec
 							GC.AddMemoryPressure( mb.sourceLength + mb.destLength );
 							mb.sourcePtr = Marshal.AllocHGlobal(mb.sourceLength);
 							mb.destPtr = Marshal.AllocHGlobal(mb.destLength);
-							mb.bytePtr = new byte[mb.byteLength];
+							mb.byteArray = new byte[mb.byteLength];
                             _memoryBufferQ.Enqueue(mb);
                             mb = null;
 						}
@@ -914,9 +914,9 @@ namespace ValdaRix.Dicom.Objects.J2K.Codec
                     if (destLen > mb.byteLength)
                     {
                         mb.byteLength = (int)destLen;
-                        mb.bytePtr = new byte[mb.byteLength];
+                        mb.byteArray = new byte[mb.byteLength];
                     }
-                    destArr = mb.bytePtr;
+                    destArr = mb.byteArray;
                 }
                 else 
                 {
@@ -1096,13 +1096,13 @@ namespace ValdaRix.Dicom.Objects.J2K.Codec
                     if (srcLen > mb.byteLength)
                     {
                         mb.byteLength = (int)srcLen;
-                        mb.bytePtr = new byte[mb.byteLength];
+                        mb.byteArray = new byte[mb.byteLength];
                     }
                     args.SourceStream.Seek(0, SeekOrigin.Begin);
                     // ReadExactly reads until all srcLen bytes are in, however few a stream gives
                     // per call. Only the pooled array's first srcLen bytes are copied.
-                    args.SourceStream.ReadExactly(mb.bytePtr, 0, (int)srcLen);
-                    Marshal.Copy(mb.bytePtr, 0, srcPtr, (int)srcLen);
+                    args.SourceStream.ReadExactly(mb.byteArray, 0, (int)srcLen);
+                    Marshal.Copy(mb.byteArray, 0, srcPtr, (int)srcLen);
                 }
                 else
                 {
